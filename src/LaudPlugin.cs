@@ -279,7 +279,7 @@ namespace LaudMod
             }
 
             // The prefix inserts the instruments before the body of PrefabsDirectory.Start runs.
-            Harmony.CreateAndPatchAll(typeof(ParcheDirectorio), "com.selvavel.musicmod");
+            new Harmony("com.selvavel.musicmod").CreateClassProcessor(typeof(ParcheDirectorio)).Patch();
             ProtegerTiendasDeBarcos();
 
             // Si el directorio ya existe, se registran ya y se rehace la lista de objetos
