@@ -36,6 +36,9 @@ namespace UnityEngine
         // Seconds of clip left for the main clip and for each one-shot.
         [NonSerialized] float restante = -1f;
         [NonSerialized] List<float> disparos = new List<float>();
+        // A clip started with Play is logged when the frame's audio starts it, at the pitch and
+        // volume that the frame left.
+        [NonSerialized] bool anunciar;
 
         public bool isPlaying => restante > 0f || disparos.Count > 0;
 
@@ -43,12 +46,19 @@ namespace UnityEngine
         {
             if (clip == null) return;
             restante = clip.length;
-            Anotar("plays " + clip.name + (loop ? " (loop)" : ""), volume);
+            anunciar = true;
+        }
+
+        void Anunciar()
+        {
+            if (anunciar) Anotar("plays " + clip.name + (loop ? " (loop)" : ""), volume);
+            anunciar = false;
         }
 
         public void Stop()
         {
             if (!isPlaying) return;
+            Anunciar();
             restante = -1f;
             disparos.Clear();
             Anotar("stops " + (clip != null ? clip.name : "one-shots"), volume);
@@ -74,6 +84,7 @@ namespace UnityEngine
         internal float[] Sonar(float dt)
         {
             if (!isPlaying || !enabled) return null;
+            Anunciar();
             float avance = dt * Math.Abs(pitch);
             if (restante > 0f && !loop) restante -= avance;
             for (int i = disparos.Count - 1; i >= 0; i--)
