@@ -123,14 +123,15 @@ namespace LaudMod.Tests
             var host = Play.Host("[Pruebas]\nTeclaLocalizar = F5\n");
             host.Shop(LaudPlugin.Laud);
             Transform post = LaudPlugin.Laud.Puesto.transform;
+            host.Do("move island 21 M (siren song) scenery 5 1 -5");
             host.Do("move lute " + Play.At(post.position + new Vector3(0f, 10f, 0f)), "look laud spawner", "tap F5");
 
             // The look passes the post's centre and meets the ground (the root's top) beyond it.
-            Vector3 expected = post.position - (post.forward * 1.5f + Vector3.up * 0.5f) * (post.position.y / 0.5f);
+            Vector3 expected = post.localPosition - (post.forward * 1.5f + Vector3.up * 0.5f) * (post.localPosition.y / 0.5f);
             Match m = Regex.Match(host.Line("LOCALIZAR: escena"), @"escena 'island 21 M \(siren song\)', raiz 'island 21 M \(siren song\) scenery', .*punto respecto a la raiz \((\S+), (\S+), (\S+)\)");
             Assert.True(m.Success);
             Play.Near(expected, new Vector3(float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value), float.Parse(m.Groups[3].Value)), 0.01f);
-            Assert.True(host.Logged("LOCALIZAR: laud en Y 12.280, puesto en Y 2.280"));
+            Assert.True(host.Logged("LOCALIZAR: laud en Y 13.280, puesto en Y 3.280"));
         }
 
         [Fact]
@@ -182,6 +183,7 @@ namespace LaudMod.Tests
             host.Do("key Alpha6", "wait 0.3");
             Assert.True(host.Logged("AUDIO: xiao flute/voz 0 plays flauta_nota1_re (loop)", mark));
             Assert.False(host.Logged("stops", mark));
+            Assert.Equal(1f, host.Get<RampaVolumen>("xiao flute/voz 0").Actual, 3);
 
             host.Do("key Alpha7", "wait 0.017");
             Assert.Contains("(loop) pitch 0.9", host.Line("AUDIO: xiao flute/voz 1 plays flauta_nota2_mi", mark));
