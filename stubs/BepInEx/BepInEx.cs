@@ -133,7 +133,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<(string, string), string> leidos = new Dictionary<(string, string), string>();
 
         public bool SaveOnConfigSet { get; set; } = true;
-        public string ConfigFilePath => ruta;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {

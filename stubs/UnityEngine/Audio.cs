@@ -17,7 +17,6 @@ namespace UnityEngine
     {
         public const int Frecuencia = 48000;
         public float length { get; internal set; }
-        public int samples => (int)(length * Frecuencia);
     }
 
     public class AudioSource : Behaviour

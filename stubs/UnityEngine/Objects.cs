@@ -25,31 +25,8 @@ namespace UnityEngine
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name;
 
-        public static T Instantiate<T>(T original) where T : Object => (T)(Object)Copiar(original as GameObject);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            GameObject copia = Copiar(original as GameObject, position, rotation);
-            return (T)(Object)copia;
-        }
-
-        public static void Destroy(Object obj)
-        {
-            if (obj is GameObject go)
-            {
-                foreach (Transform t in go.GetComponentsInChildren<Transform>(true))
-                {
-                    foreach (Component c in t.gameObject.componentes.ToArray()) Mundo.Quitar(c);
-                    t.gameObject.destroyed = true;
-                }
-                go.transform.SetParent(null, true);
-            }
-            else if (obj is Component c)
-            {
-                Mundo.Quitar(c);
-                c.gameObject.componentes.Remove(c);
-            }
-        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            (T)(Object)Copiar(original as GameObject, position, rotation);
 
         public static T[] FindObjectsOfType<T>() where T : Object => Buscar(typeof(T)).Cast<T>().ToArray();
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
@@ -69,14 +46,14 @@ namespace UnityEngine
 
         // A copy of a whole hierarchy, as a scene object: the serialized fields are copied, references
         // inside the copied hierarchy point at the copy, and each behaviour gets its Awake.
-        static GameObject Copiar(GameObject original, Vector3? position = null, Quaternion? rotation = null)
+        static GameObject Copiar(GameObject original, Vector3 position, Quaternion rotation)
         {
             var mapa = new Dictionary<Object, Object>();
             var nuevos = new List<Component>();
             GameObject copia = CopiarArbol(original, null, mapa, nuevos);
             copia.name = original.name + "(Clone)";
-            if (position.HasValue) copia.transform.position = position.Value;
-            if (rotation.HasValue) copia.transform.rotation = rotation.Value;
+            copia.transform.position = position;
+            copia.transform.rotation = rotation;
             foreach (Component c in nuevos)
             {
                 if (c is Transform) continue;
@@ -117,8 +94,8 @@ namespace UnityEngine
             return go;
         }
 
-        // The fields the engine serializes: the engine's own state, and the public or
-        // [SerializeField] fields of scripts; never [NonSerialized] ones.
+        // The fields the engine serializes: the engine's own state, and the public fields of
+        // scripts; never [NonSerialized] ones.
         static IEnumerable<FieldInfo> Campos(Type tipo)
         {
             for (Type t = tipo; t != null && t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour); t = t.BaseType)
@@ -127,14 +104,11 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsInitOnly) continue;
-                    if (motor || f.IsPublic || f.IsDefined(typeof(SerializeField))) yield return f;
+                    if (motor || f.IsPublic) yield return f;
                 }
             }
         }
     }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
@@ -279,8 +253,6 @@ namespace UnityEngine
 
         public Transform parent { get => padre; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.padre != null) t = t.padre; return t; } }
-        public int childCount => hijos.Count;
-        public Transform GetChild(int index) => hijos[index];
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
@@ -330,7 +302,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) => Girar(Quaternion.Euler(eulers), relativeTo);

@@ -17,7 +17,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => datos?.nombre;
         public bool isLoaded => datos != null && datos.cargada;
-        public bool IsValid() => datos != null;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -84,7 +83,11 @@ namespace UnityEngine
             string[] ruta = p[1].Split('/');
             GameObject go = GameObject.Recurso(ruta[ruta.Length - 1]);
             if (ruta.Length == 1) recursos[ruta[0]] = go;
-            else go.transform.SetParent(((GameObject)recursos[ruta[0]]).transform.Find(string.Join("/", ruta.Skip(1).Take(ruta.Length - 2))) ?? ((GameObject)recursos[ruta[0]]).transform, false);
+            else
+            {
+                Transform prefab = ((GameObject)recursos[ruta[0]]).transform;
+                go.transform.SetParent(ruta.Length == 2 ? prefab : prefab.Find(string.Join("/", ruta, 1, ruta.Length - 2)), false);
+            }
             float[] pos = Nums(p[2]), giro = Nums(p[3]);
             go.transform.localPosition = new Vector3(pos[0], pos[1], pos[2]);
             go.transform.localRotation = Quaternion.Euler(giro[0], giro[1], giro[2]);
