@@ -457,16 +457,17 @@ namespace LaudMod
         {
             Transform puesto = ins.Puesto.transform;
             Rigidbody cuerpo = item.itemRigidbodyC != null ? item.itemRigidbodyC.GetComponent<Rigidbody>() : null;
-            // The offset from the item to its separate physics body is taken before the item
-            // moves, so the body keeps the same offset afterwards. For example, with both at
-            // identity rotation and the body 0.1 above the item, a post at (5, 0, 0) puts the body
-            // at (5, 0.1, 0). Only the body's position is changed, not its rotation.
-            Matrix4x4 desfase = cuerpo != null ? cuerpo.transform.localToWorldMatrix * item.transform.worldToLocalMatrix : Matrix4x4.identity;
+            // The offset from the item to its separate physics body is taken in the item's own
+            // space before the item moves, so the body keeps the same offset afterwards. For
+            // example, with the item and the post at identity rotation and the body 0.1 above the
+            // item, a post at (5, 0, 0) puts the body at (5, 0.1, 0). Only the body's position is
+            // changed, not its rotation.
+            Vector3 desfase = cuerpo != null ? item.transform.InverseTransformPoint(cuerpo.transform.position) : Vector3.zero;
             item.transform.position = puesto.position;
             item.transform.rotation = puesto.rotation;
             if (cuerpo != null)
             {
-                Vector3 posicion = desfase.MultiplyPoint3x4(puesto.position);
+                Vector3 posicion = item.transform.TransformPoint(desfase);
                 // Clearing both velocities keeps the body from carrying on with its old motion
                 // after the snap.
                 cuerpo.velocity = Vector3.zero;

@@ -110,8 +110,6 @@ namespace UnityEngine
         // Kept in System.Numerics' row-vector form: a point is mapped by Vector3.Transform(p, m).
         internal SN.Matrix4x4 m;
 
-        public static Matrix4x4 identity => new Matrix4x4 { m = SN.Matrix4x4.Identity };
-
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new Matrix4x4
         {
             m = SN.Matrix4x4.CreateScale(s.N) * SN.Matrix4x4.CreateFromQuaternion(q.N) * SN.Matrix4x4.CreateTranslation(pos.N)

@@ -101,6 +101,10 @@ namespace LaudMod.Tests
             Vector3 moved = host.Find("island 21 M (siren song) scenery").transform.TransformPoint(new Vector3(30f, 2.28f, 30f));
             Play.Near(moved, LaudPlugin.Laud.Puesto.transform.position);
             Play.Near(moved, lute.transform.position);
+
+            // A turned post leaves the body turned apart from the item; the next move still brings the body along.
+            host.Do("set lute TiendaGiro 115", "wait 0.1", "set lute TiendaX 29", "wait 0.1");
+            Play.Near(lute.transform.position, lute.itemRigidbodyC.transform.position);
         }
 
         [Fact]
