@@ -1,10 +1,6 @@
 using System;
-using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.Audio;
-using HarmonyLib;
 
 namespace LaudMod {
     // ---------------------------------------------------------------

@@ -1,5 +1,3 @@
-using BepInEx.Bootstrap;
-using HarmonyLib;
 using UnityEngine;
 
 namespace LaudMod
