@@ -423,7 +423,7 @@ namespace LaudMod
             {
                 buscadoCampo = true;
                 // The type is matched by its bare name in the first assembly that has it.
-                foreach (System.Reflection.Assembly a in System.AppDomain.CurrentDomain.GetAssemblies())
+                foreach (Assembly a in System.AppDomain.CurrentDomain.GetAssemblies())
                 {
                     tipoJugador = a.GetType("OVRPlayerController");
                     if (tipoJugador != null) break;
@@ -431,13 +431,13 @@ namespace LaudMod
                 if (tipoJugador != null)
                 {
                     campoMover = tipoJugador.GetField("EnableLinearMovement",
-                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 }
                 Debug.Log("PIANO: jugador encontrado " + (tipoJugador != null) + ", interruptor de andar " + (campoMover != null));
                 if (tipoJugador != null && campoMover == null)
                 {
                     string todas = "";
-                    foreach (FieldInfo f in tipoJugador.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+                    foreach (FieldInfo f in tipoJugador.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                     {
                         if (f.FieldType == typeof(bool)) todas += f.Name + " ";
                     }
