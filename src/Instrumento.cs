@@ -154,19 +154,17 @@ namespace LaudMod {
                     "Volume of the drone that plays in the background while you play (0 to 1)");
 
             // Pose, shop and hook values go to the internal file, not the public one.
-            var cfg = interno;
-
-            TocarDistancia = cfg.Bind(Sec("Posicion al tocar"), "Distancia", DefTocar[0], "Distancia a la camara en modo tocar");
-            TocarAltura = cfg.Bind(Sec("Posicion al tocar"), "Altura", DefTocar[1], "Altura respecto a la posicion normal en modo tocar");
-            TocarLateral = cfg.Bind(Sec("Posicion al tocar"), "Lateral", DefTocar[2], "Desplazamiento a la derecha (negativo = izquierda)");
-            TocarGiroX = cfg.Bind(Sec("Posicion al tocar"), "GiroX", DefTocar[3], "Giro en grados, eje X");
-            TocarGiroY = cfg.Bind(Sec("Posicion al tocar"), "GiroY", DefTocar[4], "Giro en grados, eje Y");
-            TocarGiroZ = cfg.Bind(Sec("Posicion al tocar"), "GiroZ", DefTocar[5], "Giro en grados, eje Z");
-            ManoDistancia = cfg.Bind(Sec("Posicion en la mano"), "Distancia", DefMano[0], "Distancia a la camara al llevarlo en la mano (menor = mas cerca de ti)");
-            ManoAltura = cfg.Bind(Sec("Posicion en la mano"), "Altura", DefMano[1], "Altura respecto a la posicion normal al llevarlo en la mano");
-            ReposoGiroX = cfg.Bind(Sec("Posicion en la mano"), "GiroX", DefMano[2], "Giro en grados al llevarlo en la mano, eje X");
-            ReposoGiroY = cfg.Bind(Sec("Posicion en la mano"), "GiroY", DefMano[3], "Giro en grados al llevarlo en la mano, eje Y");
-            ReposoGiroZ = cfg.Bind(Sec("Posicion en la mano"), "GiroZ", DefMano[4], "Giro en grados al llevarlo en la mano, eje Z");
+            TocarDistancia = interno.Bind(Sec("Posicion al tocar"), "Distancia", DefTocar[0], "Distancia a la camara en modo tocar");
+            TocarAltura = interno.Bind(Sec("Posicion al tocar"), "Altura", DefTocar[1], "Altura respecto a la posicion normal en modo tocar");
+            TocarLateral = interno.Bind(Sec("Posicion al tocar"), "Lateral", DefTocar[2], "Desplazamiento a la derecha (negativo = izquierda)");
+            TocarGiroX = interno.Bind(Sec("Posicion al tocar"), "GiroX", DefTocar[3], "Giro en grados, eje X");
+            TocarGiroY = interno.Bind(Sec("Posicion al tocar"), "GiroY", DefTocar[4], "Giro en grados, eje Y");
+            TocarGiroZ = interno.Bind(Sec("Posicion al tocar"), "GiroZ", DefTocar[5], "Giro en grados, eje Z");
+            ManoDistancia = interno.Bind(Sec("Posicion en la mano"), "Distancia", DefMano[0], "Distancia a la camara al llevarlo en la mano (menor = mas cerca de ti)");
+            ManoAltura = interno.Bind(Sec("Posicion en la mano"), "Altura", DefMano[1], "Altura respecto a la posicion normal al llevarlo en la mano");
+            ReposoGiroX = interno.Bind(Sec("Posicion en la mano"), "GiroX", DefMano[2], "Giro en grados al llevarlo en la mano, eje X");
+            ReposoGiroY = interno.Bind(Sec("Posicion en la mano"), "GiroY", DefMano[3], "Giro en grados al llevarlo en la mano, eje Y");
+            ReposoGiroZ = interno.Bind(Sec("Posicion en la mano"), "GiroZ", DefMano[4], "Giro en grados al llevarlo en la mano, eje Z");
 
             // This runs after Bind, so the values checked are what the file already held. A set is
             // replaced only if it matches the old defaults as a whole; one edited value keeps the
@@ -183,25 +181,25 @@ namespace LaudMod {
                 ReposoGiroX.Value = DefMano[2]; ReposoGiroY.Value = DefMano[3]; ReposoGiroZ.Value = DefMano[4];
             }
 
-            TiendaEscena = cfg.Bind(Sec("Tienda"), "Escena", DefEscena,
+            TiendaEscena = interno.Bind(Sec("Tienda"), "Escena", DefEscena,
                 "Escena (isla) de la tienda. Se aplica al reiniciar el juego");
-            TiendaRaiz = cfg.Bind(Sec("Tienda"), "Raiz", DefRaiz,
+            TiendaRaiz = interno.Bind(Sec("Tienda"), "Raiz", DefRaiz,
                 "Objeto raiz de la isla donde se coloca. Se aplica al reiniciar el juego");
-            TiendaX = cfg.Bind(Sec("Tienda"), "PosicionX", DefTienda[0], "Posicion X en la tienda");
-            TiendaY = cfg.Bind(Sec("Tienda"), "PosicionY", DefTienda[1], "Posicion Y en la tienda");
-            TiendaZ = cfg.Bind(Sec("Tienda"), "PosicionZ", DefTienda[2], "Posicion Z en la tienda");
-            TiendaGiro = cfg.Bind(Sec("Tienda"), "Giro", DefTienda[3], "Giro en la tienda, en grados");
-            TiendaInclinacion = cfg.Bind(Sec("Tienda"), "Inclinacion", DefTienda[4], "Inclinacion en la tienda, en grados (90 = tumbado)");
+            TiendaX = interno.Bind(Sec("Tienda"), "PosicionX", DefTienda[0], "Posicion X en la tienda");
+            TiendaY = interno.Bind(Sec("Tienda"), "PosicionY", DefTienda[1], "Posicion Y en la tienda");
+            TiendaZ = interno.Bind(Sec("Tienda"), "PosicionZ", DefTienda[2], "Posicion Z en la tienda");
+            TiendaGiro = interno.Bind(Sec("Tienda"), "Giro", DefTienda[3], "Giro en la tienda, en grados");
+            TiendaInclinacion = interno.Bind(Sec("Tienda"), "Inclinacion", DefTienda[4], "Inclinacion en la tienda, en grados (90 = tumbado)");
 
             // Non-hangable instruments leave the Colg* entries null. ExtraLateUpdate checks
             // Colgable before reading them.
             if (!Colgable) return;
-            ColgPosX = cfg.Bind(Sec("Colgar en gancho"), "PosicionX", DefColgado[0], "Desplazamiento X respecto al gancho (mod HooksHangMore)");
-            ColgPosY = cfg.Bind(Sec("Colgar en gancho"), "PosicionY", DefColgado[1], "Desplazamiento Y respecto al gancho");
-            ColgPosZ = cfg.Bind(Sec("Colgar en gancho"), "PosicionZ", DefColgado[2], "Desplazamiento Z respecto al gancho");
-            ColgRotX = cfg.Bind(Sec("Colgar en gancho"), "GiroX", DefColgado[3], "Giro en grados, eje X");
-            ColgRotY = cfg.Bind(Sec("Colgar en gancho"), "GiroY", DefColgado[4], "Giro en grados, eje Y");
-            ColgRotZ = cfg.Bind(Sec("Colgar en gancho"), "GiroZ", DefColgado[5], "Giro en grados, eje Z");
+            ColgPosX = interno.Bind(Sec("Colgar en gancho"), "PosicionX", DefColgado[0], "Desplazamiento X respecto al gancho (mod HooksHangMore)");
+            ColgPosY = interno.Bind(Sec("Colgar en gancho"), "PosicionY", DefColgado[1], "Desplazamiento Y respecto al gancho");
+            ColgPosZ = interno.Bind(Sec("Colgar en gancho"), "PosicionZ", DefColgado[2], "Desplazamiento Z respecto al gancho");
+            ColgRotX = interno.Bind(Sec("Colgar en gancho"), "GiroX", DefColgado[3], "Giro en grados, eje X");
+            ColgRotY = interno.Bind(Sec("Colgar en gancho"), "GiroY", DefColgado[4], "Giro en grados, eje Y");
+            ColgRotZ = interno.Bind(Sec("Colgar en gancho"), "GiroZ", DefColgado[5], "Giro en grados, eje Z");
         }
     }
 
