@@ -83,9 +83,6 @@ namespace LaudMod {
     {
         public override Instrumento Datos => LaudPlugin.Flauta;
 
-        /// <summary>
-        /// Must match the size of vols, which is written as 6.
-        /// </summary>
         const int numFuentes = 6;
 
         // Velocidades de subida, bajada, cruce y salida del volumen de las voces.
@@ -98,7 +95,7 @@ namespace LaudMod {
         AudioSource[] fuentes;
         RampaVolumen[] rampas;
         int activa;
-        readonly float[] vols = new float[6];
+        readonly float[] vols = new float[numFuentes];
         int notaActual = -1;
         // Lo que está sonando ahora.
         int notaSonando = -1;
