@@ -188,17 +188,17 @@ namespace LaudMod {
                 {
                     int antes = notaSonando;
                     activa = FuenteLibre();
-                    var l = fuentes[activa];
+                    var voz = fuentes[activa];
                     // A voice still fading out with the same clip is reused without a restart, so
                     // the note carries on at its current level.
-                    if (l.clip != inst.Clips[notaActual] || !l.isPlaying)
+                    if (voz.clip != inst.Clips[notaActual] || !voz.isPlaying)
                     {
-                        l.Stop(); l.clip = inst.Clips[notaActual]; l.loop = true;
+                        voz.Stop(); voz.clip = inst.Clips[notaActual]; voz.loop = true;
                         // A restarted voice begins in silence on both sides: the main-thread level
                         // and the ramp target.
                         vols[activa] = 0f;
                         rampas[activa].objetivo = 0f;
-                        l.Play();
+                        voz.Play();
                     }
                     // Si venía de otra nota, la nueva arranca desplazada la mitad del
                     // intervalo hacia la anterior (como mucho semitono y medio) y se desliza
@@ -219,7 +219,7 @@ namespace LaudMod {
                         deslizar = tiempoDeslizar;
                     }
                     octavaSonando = octava;
-                    l.pitch = tonoInicio * octavaSonando;
+                    voz.pitch = tonoInicio * octavaSonando;
                     notaSonando = notaActual;
                 }
             }
@@ -247,24 +247,24 @@ namespace LaudMod {
             bool haySonando = false;
             for (int i = 0; i < numFuentes; i++) if (i != activa && vols[i] > 0.001f) haySonando = true;
 
-            for (int crop = 0; crop < numFuentes; crop++)
+            for (int i = 0; i < numFuentes; i++)
             {
-                bool la = crop == activa;
+                bool esActiva = i == activa;
                 // Only the active voice aims for the instrument volume while a note plays; all
                 // others fade to 0.
-                float objetivo = (la && toca) ? inst.Volumen.Value : 0f;
+                float objetivo = (esActiva && toca) ? inst.Volumen.Value : 0f;
                 float tasa;
-                if (objetivo > vols[crop])
+                if (objetivo > vols[i])
                     tasa = haySonando ? cruce : subida;
                 else
-                    tasa = la ? bajada : salida;
-                vols[crop] = Mathf.MoveTowards(vols[crop], objetivo, Time.deltaTime * tasa * volumenInst);
-                rampas[crop].objetivo = vols[crop];
+                    tasa = esActiva ? bajada : salida;
+                vols[i] = Mathf.MoveTowards(vols[i], objetivo, Time.deltaTime * tasa * volumenInst);
+                rampas[i].objetivo = vols[i];
                 // Las que ya se han callado del todo se paran.
-                if (vols[crop] <= 0.0001f && objetivo <= 0f && rampas[crop].Actual <= 0.0001f && fuentes[crop].isPlaying)
+                if (vols[i] <= 0.0001f && objetivo <= 0f && rampas[i].Actual <= 0.0001f && fuentes[i].isPlaying)
                 {
-                    fuentes[crop].Stop();
-                    fuentes[crop].pitch = 1f;
+                    fuentes[i].Stop();
+                    fuentes[i].pitch = 1f;
                 }
             }
         }
