@@ -47,7 +47,7 @@ namespace LaudMod
         public static PropertyInfo PropGiroColgado;
 
         private ConfigEntry<KeyCode> teclaLocalizar;
-        private static ConfigEntry<bool> todoA1;
+        private static ConfigEntry<bool> preciosDePrueba;
         private static ManualLogSource Log;
         private float proximaRevisionPrecios;
         private static readonly HashSet<Material> coloresArreglados = new HashSet<Material>();
@@ -262,7 +262,7 @@ namespace LaudMod
             PianoAnguloGrande = interno.Bind("Piano - Tapas", "AnguloTapaGrande", -45f, "Grados que se abre la tapa grande (si gira hacia el lado contrario, cambia el signo)");
             PianoAnguloTeclas = interno.Bind("Piano - Tapas", "AnguloTapaTeclas", -100f, "Grados que se abre la tapa de las teclas (si gira hacia el lado contrario, cambia el signo)");
             teclaLocalizar = interno.Bind("Pruebas", "TeclaLocalizar", KeyCode.None, "Al pulsarla escribe en el log la isla, la raiz y la posicion del punto al que miras (para colocar tiendas). None = desactivada");
-            todoA1 = interno.Bind("Pruebas", "PreciosDePrueba", false, "Si esta activado, los instrumentos sin vender cuestan casi nada (para probarlos). Desactivalo para jugar normal");
+            preciosDePrueba = interno.Bind("Pruebas", "PreciosDePrueba", false, "Si esta activado, los instrumentos sin vender cuestan casi nada (para probarlos). Desactivalo para jugar normal");
 
             // The handler is attached before loading so later shop scenes are caught. Scenes that
             // are already open are handled in Comprobar.
@@ -446,7 +446,7 @@ namespace LaudMod
         private static int Precio(Instrumento ins)
         {
             // With test prices on, every unsold instrument costs 2.
-            if (!todoA1.Value)
+            if (!preciosDePrueba.Value)
             {
                 return ins.Precio;
             }
