@@ -166,24 +166,24 @@ namespace LaudMod
         {
             // the piano's axis that points most nearly up
             Vector3 up = transform.InverseTransformDirection(Vector3.up);
-            Vector3 mira = new Vector3(Mathf.Abs(up.x), Mathf.Abs(up.y), Mathf.Abs(up.z));
+            Vector3 upAbs = new Vector3(Mathf.Abs(up.x), Mathf.Abs(up.y), Mathf.Abs(up.z));
             // The sign is kept, so a piano lying with a negative axis upward still gets the right
             // up.
-            Vector3 norma = mira.x >= mira.y && mira.x >= mira.z
+            Vector3 norma = upAbs.x >= upAbs.y && upAbs.x >= upAbs.z
                 ? new Vector3(Mathf.Sign(up.x), 0f, 0f)
-                : (mira.y >= mira.z ? new Vector3(0f, Mathf.Sign(up.y), 0f) : new Vector3(0f, 0f, Mathf.Sign(up.z)));
+                : (upAbs.y >= upAbs.z ? new Vector3(0f, Mathf.Sign(up.y), 0f) : new Vector3(0f, 0f, Mathf.Sign(up.z)));
 
             // the slab over the area in the piano's space: the lid's own
             // area, from the top of its shut mesh up by a fixed height
             const float cerca = 0.25f;
             Vector3 ext = zona.size;
-            Vector3 mirAbs = new Vector3(Mathf.Abs(norma.x), Mathf.Abs(norma.y), Mathf.Abs(norma.z));
+            Vector3 normaAbs = new Vector3(Mathf.Abs(norma.x), Mathf.Abs(norma.y), Mathf.Abs(norma.z));
             // The slab matches the area across and is cerca thick along up. For example, a size of
             // (1.4, 0.05, 0.3) with y up gives (1.4, 0.25, 0.3).
-            Vector3 mide = Vector3.Scale(ext, Vector3.one - mirAbs) + mirAbs * cerca;
+            Vector3 mide = Vector3.Scale(ext, Vector3.one - normaAbs) + normaAbs * cerca;
             // This is the top face of the area along up. For example, centre y 0.8 and extents y
             // 0.025 give 0.825, so the slab centre sits at 0.95.
-            float baseMetida = Vector3.Dot(zona.center, norma) + Vector3.Dot(zona.extents, mirAbs);
+            float baseMetida = Vector3.Dot(zona.center, norma) + Vector3.Dot(zona.extents, normaAbs);
             Vector3 centroLocal = zona.center - norma * Vector3.Dot(zona.center, norma)
                 + norma * (baseMetida + cerca * 0.5f);
 
@@ -279,10 +279,10 @@ namespace LaudMod
                 // Called every frame. TocarColocado logs only when the state changes.
                 piano.TocarColocado(tocando);
             }
-            bool yToca = piano != null && piano.Tocando;
-            BloquearJugador(yToca);
+            bool pianoTocando = piano != null && piano.Tocando;
+            BloquearJugador(pianoTocando);
 
-            ActualizarTexto(enMano, yToca);
+            ActualizarTexto(enMano, pianoTocando);
 
             // open and close the lid that is pointed at
             if (!enMano && LaudPlugin.PianoTeclaAbrir != null && Input.GetKeyDown(LaudPlugin.PianoTeclaAbrir.Value))
@@ -317,14 +317,14 @@ namespace LaudMod
                 int que = 0; // 0 nothing, 1 keyboard, 2 big lid
                 // This is the distance to the current target. A lid's mesh must be closer to take
                 // over.
-                float cosa = float.MaxValue;
+                float distanciaTapa = float.MaxValue;
                 if (dentro)
                 {
-                    cosa = golpe.distance;
-                    Bounds dentroPiano = zonaTeclas;
+                    distanciaTapa = golpe.distance;
+                    Bounds zonaAmpliada = zonaTeclas;
                     // Expand grows the size, so each side moves out by 0.04.
-                    dentroPiano.Expand(0.08f);
-                    que = dentroPiano.Contains(transform.InverseTransformPoint(golpe.point)) ? 1 : 2;
+                    zonaAmpliada.Expand(0.08f);
+                    que = zonaAmpliada.Contains(transform.InverseTransformPoint(golpe.point)) ? 1 : 2;
                 }
                 if (cam != null)
                 {
@@ -336,9 +336,9 @@ namespace LaudMod
                     if (abiertoTeclas > 0.5f && rendTeclas != null)
                     {
                         if (rendTeclas.bounds.IntersectRay(mira, out distancia)
-                            && distancia < distanciaMirar && distancia < cosa)
+                            && distancia < distanciaMirar && distancia < distanciaTapa)
                         {
-                            que = 1; cosa = distancia;
+                            que = 1; distanciaTapa = distancia;
                             vistaTeclas = true;
                         }
                     }
@@ -346,9 +346,9 @@ namespace LaudMod
                     if (!vistaTeclas && abiertoGrande > 0.5f && rendGrande != null)
                     {
                         if (rendGrande.bounds.IntersectRay(mira, out distancia)
-                            && distancia < distanciaMirar && distancia < cosa)
+                            && distancia < distanciaMirar && distancia < distanciaTapa)
                         {
-                            que = 2; cosa = distancia;
+                            que = 2; distanciaTapa = distancia;
                         }
                     }
                 }
@@ -381,9 +381,9 @@ namespace LaudMod
             // Playing forces the cover open without changing quiereTeclas, so the cover returns to
             // its requested state when playing stops. This opening skips the check for items on
             // top.
-            bool abiertoTeclasQ = quiereTeclas || yToca;
+            bool abrirTeclas = quiereTeclas || pianoTocando;
             // At 1.2 per second, a full swing takes about 0.83 s whatever the frame rate.
-            abiertoTeclas = Mathf.MoveTowards(abiertoTeclas, abiertoTeclasQ ? 1f : 0f, Time.deltaTime * velocidadTapa);
+            abiertoTeclas = Mathf.MoveTowards(abiertoTeclas, abrirTeclas ? 1f : 0f, Time.deltaTime * velocidadTapa);
             abiertoGrande = Mathf.MoveTowards(abiertoGrande, quiereGrande ? 1f : 0f, Time.deltaTime * velocidadTapa);
 
             // each lid turns about its own x axis by the configured angle
@@ -553,8 +553,8 @@ namespace LaudMod
 
             // This expects brazo_arriba to sit directly under tapa_grande.
             Vector3 g2 = tapaGrande.InverseTransformPoint(g); // and tapa_grande's space
-            Vector3 dirAAbajo = g2 - brazoArriba.localPosition;
-            brazoArriba.localRotation = Quaternion.FromToRotation(dirArriba0, dirAAbajo) * rotArriba0;
+            Vector3 dirGArriba = g2 - brazoArriba.localPosition;
+            brazoArriba.localRotation = Quaternion.FromToRotation(dirArriba0, dirGArriba) * rotArriba0;
         }
     }
 }
