@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace LaudMod {
     // ---------------------------------------------------------------
-    // Datos de un instrumento deducidos.
+    // Datos de un instrumento.
     // ---------------------------------------------------------------
     public class Instrumento {
         public string Clave;                 // "nacaires", "kalimba", "shamisen"
