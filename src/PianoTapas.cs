@@ -94,48 +94,46 @@ namespace LaudMod
             // maps the piece's space to its parent's.
             dirAbajo0 = rotAbajo0 * puntaAbajoLocal;
             dirArriba0 = rotArriba0 * puntaArribaLocal;
-            {
-                // which side the joint bends to: where the lower tip lies
-                // from the line between the two pivots
-                Vector3 a0 = brazoAbajo.position, b0 = brazoArriba.position;
-                Vector3 g0 = brazoAbajo.TransformPoint(puntaAbajoLocal);
-                Vector3 d0 = tapaGrande.right;
-                Vector3 u0 = (b0 - a0).normalized;
-                Vector3 v0 = Vector3.Cross(d0, u0);
-                // At start this is the same side test MoverBrazo uses, so the joint keeps bending
-                // the way it was modelled.
-                ladoCodo = Vector3.Dot(g0 - a0, v0) >= 0f ? 1f : -1f;
+            // which side the joint bends to: where the lower tip lies
+            // from the line between the two pivots
+            Vector3 a0 = brazoAbajo.position, b0 = brazoArriba.position;
+            Vector3 g0 = brazoAbajo.TransformPoint(puntaAbajoLocal);
+            Vector3 d0 = tapaGrande.right;
+            Vector3 u0 = (b0 - a0).normalized;
+            Vector3 v0 = Vector3.Cross(d0, u0);
+            // At start this is the same side test MoverBrazo uses, so the joint keeps bending
+            // the way it was modelled.
+            ladoCodo = Vector3.Dot(g0 - a0, v0) >= 0f ? 1f : -1f;
 
-                // the big lid opens until the pivots are as far apart as
-                // the two arms together can reach
-                hayBrazo = largoAbajo > 0.001f && largoArriba > 0.001f;
-                if (hayBrazo)
+            // the big lid opens until the pivots are as far apart as
+            // the two arms together can reach
+            hayBrazo = largoAbajo > 0.001f && largoArriba > 0.001f;
+            if (hayBrazo)
+            {
+                // the side comes from the configured angle
+                float lado = LaudPlugin.PianoAnguloGrande.Value >= 0f ? 1f : -1f;
+                // Stops just short of full reach so the joint stays solvable. For example,
+                // arms of 0.3 and 0.2 give a limit of 0.499.
+                float tope = (largoAbajo + largoArriba) * 0.998f;
+                // Tries 1 to 150 degrees in 0.25 degree steps. brazo_arriba rides on the lid,
+                // so its position moves with each step. If the limit is never reached,
+                // anguloBrazo stays 0 and the configured angle is used.
+                for (float g = 1f; g <= 150f; g += 0.25f)
                 {
-                    // the side comes from the configured angle
-                    float lado = LaudPlugin.PianoAnguloGrande.Value >= 0f ? 1f : -1f;
-                    // Stops just short of full reach so the joint stays solvable. For example,
-                    // arms of 0.3 and 0.2 give a limit of 0.499.
-                    float tope = (largoAbajo + largoArriba) * 0.998f;
-                    // Tries 1 to 150 degrees in 0.25 degree steps. brazo_arriba rides on the lid,
-                    // so its position moves with each step. If the limit is never reached,
-                    // anguloBrazo stays 0 and the configured angle is used.
-                    for (float g = 1f; g <= 150f; g += 0.25f)
+                    tapaGrande.localRotation = rotGrande0 * Quaternion.AngleAxis(lado * g, Vector3.right);
+                    if ((brazoArriba.position - brazoAbajo.position).magnitude >= tope)
                     {
-                        tapaGrande.localRotation = rotGrande0 * Quaternion.AngleAxis(lado * g, Vector3.right);
-                        if ((brazoArriba.position - brazoAbajo.position).magnitude >= tope)
-                        {
-                            anguloBrazo = lado * g;
-                            break;
-                        }
+                        anguloBrazo = lado * g;
+                        break;
                     }
-                    // Restores the shut pose after the search.
-                    tapaGrande.localRotation = rotGrande0;
-                    Debug.Log("PIANO: la tapa grande se abre " + anguloBrazo.ToString("F1")
-                        + " grados (brazo estirado)");
                 }
-                Debug.Log("PIANO: brazo largo abajo " + largoAbajo.ToString("F3") + " arriba "
-                    + largoArriba.ToString("F3") + " lado " + ladoCodo);
+                // Restores the shut pose after the search.
+                tapaGrande.localRotation = rotGrande0;
+                Debug.Log("PIANO: la tapa grande se abre " + anguloBrazo.ToString("F1")
+                    + " grados (brazo estirado)");
             }
+            Debug.Log("PIANO: brazo largo abajo " + largoAbajo.ToString("F3") + " arriba "
+                + largoArriba.ToString("F3") + " lado " + ladoCodo);
         }
 
         // the piece's own mesh bounds in the piano's space
