@@ -360,15 +360,13 @@ namespace LaudMod
                     bool tapaTeclas = que == 1;
                     if (tapaTeclas)
                     {
-                        // An empty branch means opening is refused. When closing, the check is
-                        // skipped by the short circuit.
-                        if (!quiereTeclas && CosasEncima(zonaTeclas)) { }
-                        else quiereTeclas = !quiereTeclas;
+                        // Opening is refused while something lies on the cover. When closing, the
+                        // check is skipped by the short circuit.
+                        if (quiereTeclas || !CosasEncima(zonaTeclas)) quiereTeclas = !quiereTeclas;
                     }
                     else
                     {
-                        if (!quiereGrande && (CosasEncima(zonaGrande) || CosasEncima(zonaTeclas))) { }
-                        else quiereGrande = !quiereGrande;
+                        if (quiereGrande || !(CosasEncima(zonaGrande) || CosasEncima(zonaTeclas))) quiereGrande = !quiereGrande;
                     }
                     // Logs the requested state, even when opening was refused.
                     Debug.Log("PIANO: tapa " + (tapaTeclas ? "de las teclas " + (quiereTeclas ? "abierta" : "cerrada")
