@@ -357,8 +357,8 @@ namespace LaudMod
                     // a lid does not open while something lies on it; the
                     // big lid also stays shut while something lies on the
                     // keyboard cover. Closing is always allowed.
-                    bool tapaTeclas = que == 1;
-                    if (tapaTeclas)
+                    bool esTapaTeclas = que == 1;
+                    if (esTapaTeclas)
                     {
                         // Opening is refused while something lies on the cover. When closing, the
                         // check is skipped by the short circuit.
@@ -369,7 +369,7 @@ namespace LaudMod
                         if (quiereGrande || !(CosasEncima(zonaGrande) || CosasEncima(zonaTeclas))) quiereGrande = !quiereGrande;
                     }
                     // Logs the requested state, even when opening was refused.
-                    Debug.Log("PIANO: tapa " + (tapaTeclas ? "de las teclas " + (quiereTeclas ? "abierta" : "cerrada")
+                    Debug.Log("PIANO: tapa " + (esTapaTeclas ? "de las teclas " + (quiereTeclas ? "abierta" : "cerrada")
                         : "grande " + (quiereGrande ? "abierta" : "cerrada")));
                 }
             }
